@@ -56,6 +56,7 @@ namespace LorlaRel.Common
 
         public static void RefreshConfig()
         {
+            AppSettings.Reload();
         }
         public static void SetConfigValue(string key, string value)
         {

@@ -10,10 +10,12 @@ namespace LorlaRel.Common
         /// </summary>
         public static void Trace(string method, string message)
         {
+            Trace(method + ": " + message);
         }
 
         public static void Trace(string message)
         {
+            eventLog.WriteEntry(message);
         }
 
         static EventLog eventLog = new EventLog("Application", ".", "LorlaRel");

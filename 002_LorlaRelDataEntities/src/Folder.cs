@@ -38,7 +38,7 @@ namespace LorlaRel.DataEntities
                 // calculate time spend since LastModification
                 if (this._lastModified > DateTime.MinValue)
                 {
-                    PassedSinceLastModification = this._lastModified.Subtract(DateTime.Now);
+                    PassedSinceLastModification = DateTime.Now.Subtract(this._lastModified);
                 }
             }
         }

@@ -33,9 +33,9 @@ namespace LorlaRel.DataAccess
             // ADO Recordset construction
             object records = Type.Missing;
             // The URL is put into the query text unescaped, so a double quote or apostrophe in it
-            // changes the query. Only direct children are counted, not the whole subtree.
+            // changes the query. Each subfolder counts once, plus the folders below it.
             Recordset recordset = connection.Execute(
-                    "SELECT \"DAV:href\" FROM SCOPE('SHALLOW TRAVERSAL OF \"" + publicFolderUrl + "\"')",
+                    "SELECT \"DAV:href\" FROM SCOPE('SHALLOW TRAVERSAL OF \"" + publicFolderUrl + "\"') WHERE \"DAV:isfolder\" = True",
                     out records, 0);
 
             int retval = 0;
@@ -43,7 +43,7 @@ namespace LorlaRel.DataAccess
             // Advance from record to record
             while (!recordset.EOF)
             {
-                retval++;
+                retval += 1 + GetNumberOfPublicFolders(connection, (string)recordset.Fields["DAV:href"].Value);
                 recordset.MoveNext();
             }
 

@@ -14,8 +14,7 @@ namespace LorlaRel.DataAccess
     public static class SQL
     {
         /// <summary>
-        /// Cached across calls and bound to the connection passed on the first call only; later
-        /// calls with a different connection still run on that first one.
+        /// Cached across calls; each call runs it on the connection it is handed.
         /// </summary>
         private static SqlCommand insertIndexedFolderData;
 
@@ -108,6 +107,7 @@ namespace LorlaRel.DataAccess
                     Diagnostics.Trace("InsertIndexedFolderData", "SP created and parameterized");
                 }
                 
+                insertIndexedFolderData.Connection = connection;
                 insertIndexedFolderData.Parameters[0].Value = folder.ID;
                 insertIndexedFolderData.Parameters[1].Value = contentIndexId;
                 // DateTime.MinValue means "no date" throughout this layer and is written as NULL

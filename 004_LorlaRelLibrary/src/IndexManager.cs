@@ -17,8 +17,7 @@ namespace LorlaRel.Library
         #region Member variables
         int _numberOfPublicFolders;
         /// <summary>
-        /// This counter is never reset, so a second indexing run on the same instance continues
-        /// numbering from where the previous run stopped.
+        /// Reset at the start of each indexing run, so every run numbers its folders from 1.
         /// </summary>
         int _currentItemNumber;
         #endregion
@@ -61,6 +60,7 @@ namespace LorlaRel.Library
         public void CreatePublicFolderIndex(string publicFolderUrl,
                                             string username, string password, string indexName)
         {
+            _currentItemNumber = 0;
             try
             {
                 // The Exchange connection is opened before the SQL work and is not disposed here.
