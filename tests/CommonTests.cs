@@ -13,15 +13,17 @@ namespace LorlaRel.Tests
         [Fact]
         public void SetValueIsReadBackAndKeptByRefresh()
         {
-            foreach (string name in new[] { Config.PARAM_SQL_SERVER_CONNECTIONSTRING, Config.PARAM_SHOW_FOLDER_CONTENTS, Config.PARAM_SHOW_LEGEND,
-                Config.URL_HISTORY, Config.LAST_URL, Config.LAST_USERNAME })
+            string[] names = { Config.PARAM_SQL_SERVER_CONNECTIONSTRING, Config.PARAM_SHOW_FOLDER_CONTENTS, Config.PARAM_SHOW_LEGEND,
+                Config.URL_HISTORY, Config.LAST_URL, Config.LAST_USERNAME };
+            string run = Guid.NewGuid().ToString();
+            for (int i = 0; i < names.Length; i++)
             {
-                string value = Guid.NewGuid().ToString();
-                Config.SetConfigValue(name, value);
-                Assert.Equal(value, Config.GetConfigValue(name));
+                Config.SetConfigValue(names[i], i + run);
+                Assert.Equal(i + run, Config.GetConfigValue(names[i]));
                 Config.RefreshConfig();
-                Assert.Equal(value, Config.GetConfigValue(name));
+                Assert.Equal(i + run, Config.GetConfigValue(names[i]));
             }
+            Assert.Equal(names.Select((name, i) => i + run), names.Select(Config.GetConfigValue));
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using LorlaRel.DataAccess;
 using LorlaRel.DataEntities;
@@ -34,6 +35,11 @@ namespace LorlaRel.Tests
             Folder a1 = Exchange.GetSubfolders(connection, a.Key).Single();
             Assert.True(Exchange.FillUpContentIndexProperties(a1, connection));
             Assert.Equal(DateTime.MinValue, a1.LastModified);
+
+            Directory.CreateDirectory(new Uri(a.Key).LocalPath + "/Försäljning");
+            Folder sales = Exchange.GetSubfolders(connection, a.Key).Single(folder => folder.Name == "Försäljning");
+            Assert.Equal(a.Key + "/Försäljning", sales.Key);
+            Assert.True(Exchange.FillUpContentIndexProperties(sales, connection));
         }
     }
 }

@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using LorlaRel.Common;
+using LorlaRel.DataAccess;
 using LorlaRel.DataEntities;
 using LorlaRel.Library;
 using Xunit;
@@ -47,6 +49,9 @@ namespace LorlaRel.Tests
         {
             Assert.True(Management.IsDatabaseExists(Server + database));
             Assert.False(Management.IsDatabaseExists(Server + database + "Missing"));
+
+            SQL.CreateLorlaRelDatabase(Server + "master", database + "Go", "CREATE TABLE CATEGORY (ID INT)\nGO\nINSERT INTO CATEGORY VALUES (1)");
+            Assert.True(Management.IsDatabaseExists(Server + database + "Go"));
         }
 
         [Fact]
@@ -90,6 +95,17 @@ namespace LorlaRel.Tests
             Assert.True(a1.Indexed);
             Assert.Equal(DateTime.MinValue, a1.LastModified);
             Assert.False(Statistics.GetSubfolders(a.ID, tree, statistics[1].Key + 1).Single().Indexed);
+
+            // Each reading call leaves the connection free for the next command.
+            using (SqlConnection connection = SQL.CreateConnection())
+            {
+                SQL.GetFolderTrees(connection);
+                SQL.GetActionPlans(connection);
+                SQL.GetContentStatistics(tree, connection);
+                SQL.GetSubfolders(-1, tree, statistics[1].Key, connection);
+                SQL.GetAllFolders(tree, connection);
+                Assert.Equal(3, SQL.GetNumberOfPublicFolders(tree, connection));
+            }
         }
 
         [Fact]
@@ -108,6 +124,10 @@ namespace LorlaRel.Tests
             Assert.Equal(new[] { "Ann Owner", "ann@example.test", "Archived", "Keep until 2030" },
                 new[] { updated.OwnerName, updated.OwnerEmail, updated.ActionPlanName, updated.Note });
             Assert.Equal(4, Statistics.GetActionPlans().Count);
+
+            updated.Note = null;
+            Statistics.UpdateFolder(updated);
+            Assert.Equal("", Statistics.GetAllFolders(tree).First().Note);
         }
     }
 }

@@ -13,7 +13,7 @@ namespace LorlaRel.Common
     {
         public const string PARAM_SQL_SERVER_CONNECTIONSTRING = "SqlServerConnectionString";
         public const string PARAM_SHOW_FOLDER_CONTENTS = "ShowFolderContents";
-        public const string PARAM_SHOW_LEGEND = "ShowFolderContents";
+        public const string PARAM_SHOW_LEGEND = "ShowLegend";
 
         public const string DEFAULT_SQL_CONNECTIONSTRING = "server=Your SQL Server's name";
         public const string URL_HISTORY = "UrlHistory";

@@ -46,6 +46,7 @@ namespace LorlaRel.DataAccess
                 retval += 1 + GetNumberOfPublicFolders(connection, (string)recordset.Fields["DAV:href"].Value);
                 recordset.MoveNext();
             }
+            recordset.Close();
 
             return retval;
         }
@@ -120,10 +121,9 @@ namespace LorlaRel.DataAccess
             string href;
             while (!recordset.EOF)
             {
-                // Hrefs are decoded as UTF-7 before being stored as folder keys; changing this
-                // encoding changes the keys, and later content queries on those keys.
+                // Hrefs hold percent-encoded UTF-8 and are decoded before being stored as folder keys.
                 href = HttpUtility.UrlDecode(
-                    (string)recordset.Fields["DAV:href"].Value, Encoding.UTF7);
+                    (string)recordset.Fields["DAV:href"].Value, Encoding.UTF8);
 
                 // Add the folder
                 returnValue.Add(new Folder(
@@ -142,6 +142,7 @@ namespace LorlaRel.DataAccess
 
                 recordset.MoveNext();
             }
+            recordset.Close();
 
             Diagnostics.Trace("GetSubfolders", "Folders copied to structure");
 
@@ -190,11 +191,11 @@ namespace LorlaRel.DataAccess
                 try
                 {
                     // The three date properties are tried in turn because any one of them can fail
-                    // to read as a date.
+                    // to read as a date, or hold an empty string or null that does not cast to one.
                     folder.LastModified = (DateTime)recordset.Fields["urn:schemas:httpmail:date"].Value;
                     Diagnostics.Trace("FillUpContentIndexProperties", "First date field succeeded");
                 }
-                catch (System.Runtime.InteropServices.COMException)
+                catch (SystemException)
                 {
                     Diagnostics.Trace("FillUpContentIndexProperties", "First date field failed. Trying the second one");
                     try
@@ -202,7 +203,7 @@ namespace LorlaRel.DataAccess
                         folder.LastModified = (DateTime)recordset.Fields["urn:schemas:mailheader:date"].Value;
                         Diagnostics.Trace("FillUpContentIndexProperties", "Second date field succeeded.");
                     }
-                    catch (System.Runtime.InteropServices.COMException)
+                    catch (SystemException)
                     {
                         Diagnostics.Trace("FillUpContentIndexProperties", "Second date field failed too. Trying the third (last) one");
                         try
@@ -210,7 +211,7 @@ namespace LorlaRel.DataAccess
                             folder.LastModified = (DateTime)recordset.Fields["urn:schemas:httpmail:datereceived"].Value;
                             Diagnostics.Trace("FillUpContentIndexProperties", "Third date field succeeded.");
                         }
-                        catch (System.Runtime.InteropServices.COMException)
+                        catch (SystemException)
                         {
                             Diagnostics.Trace("FillUpContentIndexProperties", "Third date field failed as well. Marking folder as non-indexed.");
                             folder.LastModified = DateTime.MinValue;
@@ -223,6 +224,7 @@ namespace LorlaRel.DataAccess
             {
                 folder.LastModified = DateTime.MinValue;
             }
+            recordset.Close();
 
             return true;
         }

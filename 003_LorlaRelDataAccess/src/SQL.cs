@@ -5,6 +5,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
+using System.Text.RegularExpressions;
 
 namespace LorlaRel.DataAccess
 {
@@ -14,8 +15,9 @@ namespace LorlaRel.DataAccess
     public static class SQL
     {
         /// <summary>
-        /// Cached across calls; each call runs it on the connection it is handed.
+        /// Cached across calls on each thread; each call runs it on the connection it is handed.
         /// </summary>
+        [ThreadStatic]
         private static SqlCommand insertIndexedFolderData;
 
         /// <summary>
@@ -55,7 +57,7 @@ namespace LorlaRel.DataAccess
                 Diagnostics.Trace("DA.CreateLorlaRelDatabase", "Database context changed");
 
                 // Split the initialization script into commands
-                string[] commands = databaseScript.Split(new [] { "GO" }, StringSplitOptions.None);
+                string[] commands = Regex.Split(databaseScript, @"^\s*GO\s*$", RegexOptions.Multiline);
 
                 Diagnostics.Trace("DA.CreateLorlaRelDatabase", "Command split succeeded");
 
@@ -168,8 +170,8 @@ namespace LorlaRel.DataAccess
             while (reader.Read())
             {
                 // Count and date are not part of this result and are set to 0 and MinValue.
-                // OwnerName and OwnerEmail map NULL to an empty string, while FolderKey,
-                // ActionPlanName and Note must be non-null or GetString throws.
+                // OwnerName, OwnerEmail, ActionPlanName and Note map NULL to an empty string, while
+                // FolderKey must be non-null or GetString throws.
                 returnValue.Add(new Folder(
                     reader.GetInt32(iFolderID),
                     reader.GetString(iFolderName),
@@ -180,11 +182,13 @@ namespace LorlaRel.DataAccess
                     reader.IsDBNull(iOwnerName) ? "" : reader.GetString(iOwnerName),
                     reader.IsDBNull(iOwnerEmail) ? "" : reader.GetString(iOwnerEmail),
                     (ActionPlan)reader.GetInt32(iActionPlanID),
-                    reader.GetString(iActionPlanName),
-                    reader.GetString(iNote)));
+                    reader.IsDBNull(iActionPlanName) ? "" : reader.GetString(iActionPlanName),
+                    reader.IsDBNull(iNote) ? "" : reader.GetString(iNote)));
             }
 
             
+            reader.Close();
+
             Diagnostics.Trace("GetFolderTrees", "Data transformed");
 
             // Return
@@ -221,6 +225,8 @@ namespace LorlaRel.DataAccess
                     reader.GetString(reader.GetOrdinal("FolderTreeUrl"))));
             }
 
+            reader.Close();
+
             Diagnostics.Trace("GetFolderTrees", "Data transformed");
 
             // Return
@@ -256,6 +262,8 @@ namespace LorlaRel.DataAccess
                         reader.GetInt32(reader.GetOrdinal("ActionPlanID")),
                         reader.GetString(reader.GetOrdinal("ActionPlanName"))));
             }
+
+            reader.Close();
 
             Diagnostics.Trace("GetActionPlans", "Data transformed");
 
@@ -296,6 +304,8 @@ namespace LorlaRel.DataAccess
                         reader.GetInt32(reader.GetOrdinal("ContentIndexID")),
                         reader.GetString(reader.GetOrdinal("ContentIndexName"))));
             }
+
+            reader.Close();
 
             Diagnostics.Trace("GetContentStatistics", "Data transformed");
 
@@ -441,6 +451,7 @@ namespace LorlaRel.DataAccess
 
                 returnValue.Add(folder);
             }
+            reader.Close();
             Diagnostics.Trace("GetSubfolders", "Data transformed");
 
             // Return

@@ -21,7 +21,7 @@ CREATE TABLE Folders (
     OwnerName VARCHAR(255) NULL,
     OwnerEmail VARCHAR(255) NULL,
     ActionPlanID INT NOT NULL DEFAULT 1,
-    Note TEXT NOT NULL DEFAULT '')
+    Note TEXT NULL)
 GO
 CREATE TABLE ContentIndexes (
     ContentIndexID INT AUTO_INCREMENT PRIMARY KEY,

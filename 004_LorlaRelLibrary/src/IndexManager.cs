@@ -61,10 +61,11 @@ namespace LorlaRel.Library
                                             string username, string password, string indexName)
         {
             _currentItemNumber = 0;
+            Connection exchangeConnection = null;
             try
             {
-                // The Exchange connection is opened before the SQL work and is not disposed here.
-                Connection exchangeConnection = Exchange.CreateConnection(publicFolderUrl, username, password);
+                // The Exchange connection is opened before the SQL work and closed when the run ends.
+                exchangeConnection = Exchange.CreateConnection(publicFolderUrl, username, password);
                 Diagnostics.Trace("CreatePublicFolderIndex", "Exchange connection opened");
 
                 using (SqlConnection sqlConnection = SQL.CreateConnection())
@@ -91,6 +92,11 @@ namespace LorlaRel.Library
                 Diagnostics.Trace("CreatePublicFolderIndex", "Error occurred while indexing:" + ex.ToString());
                 if (null != IndexingError)
                     IndexingError(ex);
+            }
+            finally
+            {
+                if (exchangeConnection != null)
+                    exchangeConnection.Close();
             }
 
             // Raised after both success and a handled error, so subscribers receive IndexingError
@@ -144,14 +150,14 @@ namespace LorlaRel.Library
                                             string username, string password, 
                                             List<Folder> foldersToIndex)
         {
-        
+            Connection exchangeConnection = null;
             try
             { 
                 // The total is taken from the input list, so progress runs from 1 to this count,
                 // for example 1/3, 2/3 and 3/3.
                 int itemCount = foldersToIndex.Count;
               
-                Connection exchangeConnection = Exchange.CreateConnection(folderTreeTopUrl, username, password);
+                exchangeConnection = Exchange.CreateConnection(folderTreeTopUrl, username, password);
                 Diagnostics.Trace("CreateContentStatistics", "Exchange connection opened");
                
                 using (SqlConnection sqlConnection = SQL.CreateConnection())
@@ -184,6 +190,11 @@ namespace LorlaRel.Library
                 Diagnostics.Trace("CreateContentStatistics", "Error occurred while indexing contents:" + ex.ToString());
                 if (null != IndexingError)
                     IndexingError(ex);
+            }
+            finally
+            {
+                if (exchangeConnection != null)
+                    exchangeConnection.Close();
             }
 
             // Raised whether statistics creation succeeded or failed with a handled exception.

@@ -24,15 +24,15 @@ namespace LorlaRel.Library
                 + REL_DATABASE_SCRIPT_PATH + " from the execution folder");
 
             // The path is relative, so it resolves against the process's current directory, not
-            // necessarily the assembly folder. The reader is never disposed, so the file handle
-            // stays open until finalization.
-            StreamReader script = new StreamReader(REL_DATABASE_SCRIPT_PATH);
+            // necessarily the assembly folder. The reader is disposed when the call returns.
+            using (StreamReader script = new StreamReader(REL_DATABASE_SCRIPT_PATH))
+            {
+                Diagnostics.Trace("LorlaRelLib.CreateLorlaRelDatabase","Database file red succesfully");
 
-            Diagnostics.Trace("LorlaRelLib.CreateLorlaRelDatabase","Database file red succesfully");
-
-            // The whole script is read into memory and passed as one string together with the
-            // target database name.
-            SQL.CreateLorlaRelDatabase(connectionString, databaseName, script.ReadToEnd());
+                // The whole script is read into memory and passed as one string together with the
+                // target database name.
+                SQL.CreateLorlaRelDatabase(connectionString, databaseName, script.ReadToEnd());
+            }
         }
 
         /// <summary>

@@ -14,10 +14,17 @@ namespace ADODB
     public class Connection
     {
         public string Provider;
+        bool open;
 
         public void Open(string connectionString, string userId, string password, int options)
         {
             Folder(connectionString);
+            open = true;
+        }
+
+        public void Close()
+        {
+            open = false;
         }
 
         /// <summary>
@@ -26,6 +33,10 @@ namespace ADODB
         /// </summary>
         public Recordset Execute(string commandText, out object recordsAffected, int options)
         {
+            if (!open)
+            {
+                throw new COMException("The connection is closed");
+            }
             string select = commandText.Substring(0, commandText.IndexOf(" FROM "));
             IEnumerable<FileSystemInfo> entries = Folder(Regex.Match(commandText, "SHALLOW TRAVERSAL OF \"(.*)\"'\\)").Groups[1].Value).GetFileSystemInfos();
             foreach (Match condition in Regex.Matches(commandText, "\"([^\"]+)\" = (True|False)"))
@@ -92,6 +103,11 @@ namespace ADODB
         public void MoveNext()
         {
             position++;
+        }
+
+        public void Close()
+        {
+            rows = null;
         }
     }
 

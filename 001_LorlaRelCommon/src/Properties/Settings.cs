@@ -22,6 +22,13 @@ namespace LorlaRel.Common.Properties
         }
 
         [UserScopedSetting, DefaultSettingValue("")]
+        public string ShowLegend
+        {
+            get { return (string)this[Config.PARAM_SHOW_LEGEND]; }
+            set { this[Config.PARAM_SHOW_LEGEND] = value; }
+        }
+
+        [UserScopedSetting, DefaultSettingValue("")]
         public string UrlHistory
         {
             get { return (string)this[Config.URL_HISTORY]; }
