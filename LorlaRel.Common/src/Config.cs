@@ -49,9 +49,7 @@ namespace LorlaRel.Common
         public static string GetConfigValue(string variable)
         {
             Settings settings = AppSettings;
-            string value = "";
-            value = (string)GetProperty(settings, variable).GetValue(settings, null);
-            return value;
+            return (string)GetProperty(settings, variable).GetValue(settings, null);
         }
 
         public static void RefreshConfig()

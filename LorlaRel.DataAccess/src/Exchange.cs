@@ -90,9 +90,9 @@ namespace LorlaRel.DataAccess
         public static List<Folder> GetSubfolders(Connection connection, string folderUrl)
         {
             // Encode the URL path for the query
-            string folderdecodedUrl = HttpUtility.UrlPathEncode(folderUrl);
+            string encodedFolderUrl = HttpUtility.UrlPathEncode(folderUrl);
 
-            Diagnostics.Trace("GetSubfolders", "Decoded Url: " + folderdecodedUrl);
+            Diagnostics.Trace("GetSubfolders", "Decoded Url: " + encodedFolderUrl);
                         
             // Create the list of folders returned
             List<Folder> returnValue = new List<Folder>();
@@ -106,7 +106,7 @@ namespace LorlaRel.DataAccess
                 // Construct the ADO SQL query to run
                 recordsAffected = Type.Missing;
                 recordset = connection.Execute(
-                    "SELECT \"DAV:href\", \"DAV:displayname\", \"DAV:visiblecount\" FROM SCOPE('SHALLOW TRAVERSAL OF \"" + folderdecodedUrl + "\"') WHERE \"DAV:isfolder\" = True",
+                    "SELECT \"DAV:href\", \"DAV:displayname\", \"DAV:visiblecount\" FROM SCOPE('SHALLOW TRAVERSAL OF \"" + encodedFolderUrl + "\"') WHERE \"DAV:isfolder\" = True",
                     out recordsAffected, 0);
     
                 Diagnostics.Trace("GetSubfolders", "ADO query completed");

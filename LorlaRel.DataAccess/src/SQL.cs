@@ -33,9 +33,7 @@ namespace LorlaRel.DataAccess
             Diagnostics.Trace("CreateConnection", "SQL connection string retrieved");
 
             // Create and open a connection to the database
-            SqlConnection connection = CreateConnection(connectionString);
-
-            return connection;
+            return CreateConnection(connectionString);
         }
 
         public static void CreateLorlaRelDatabase(string connectionString, string databaseName, string databaseScript)
@@ -445,8 +443,8 @@ namespace LorlaRel.DataAccess
                 folder.OwnerName = reader.IsDBNull(iOwnerName) ? null : reader.GetString(iOwnerName);
                 folder.OwnerEmail = reader.IsDBNull(iOwnerEmail) ? null : reader.GetString(iOwnerEmail);
                 folder.ActionPlanName = reader.IsDBNull(iActionPlanName) ? null : reader.GetString(iActionPlanName);
-                // A NULL plan ID falls back to ActionPlan value 1.
-                folder.ActionPlan = reader.IsDBNull(iActionPlanID) ? (ActionPlan)1 : (ActionPlan)reader.GetInt32(iActionPlanID);
+                // A NULL plan ID falls back to MigrateToSharePoint.
+                folder.ActionPlan = reader.IsDBNull(iActionPlanID) ? ActionPlan.MigrateToSharePoint : (ActionPlan)reader.GetInt32(iActionPlanID);
                 folder.Note = reader.IsDBNull(iNote) ? null : reader.GetString(iNote);
 
                 returnValue.Add(folder);

@@ -83,7 +83,7 @@ namespace LorlaRel.Library
                     Diagnostics.Trace("CreatePublicFolderIndex", "Recursive processing finished");
                 }
             }
-            catch (System.Threading.ThreadAbortException abortException)
+            catch (System.Threading.ThreadAbortException)
             {
 
             }
@@ -181,7 +181,7 @@ namespace LorlaRel.Library
                     }
                 }
             }
-            catch (System.Threading.ThreadAbortException abortException)
+            catch (System.Threading.ThreadAbortException)
             {
 
             }
